@@ -42,7 +42,7 @@ public partial class LoginView : UserControl
     {
         if (Window.GetWindow(this) is MainWindow window)
         {
-            window.RequestApplicationExit();
+            _ = window.RequestApplicationExitAsync();
         }
         else
         {
