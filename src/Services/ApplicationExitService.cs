@@ -153,7 +153,7 @@ public sealed class ApplicationExitService
             }
             else
             {
-                Application.Current?.Shutdown();
+                ShutdownApplication();
             }
             return true;
         }
@@ -169,6 +169,13 @@ public sealed class ApplicationExitService
             }
         }
     }
+
+    /// <summary>
+    /// Kept out of the update path's body so that path compiles and runs where WPF is not
+    /// loaded; WPF is reached only when no handler takes the shutdown.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShutdownApplication() => Application.Current?.Shutdown();
 
     /// <summary>
     /// Any result other than Yes, including the default No, counts as declining.
