@@ -249,8 +249,8 @@ public sealed class ApplicationExitService
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        brandText.Inlines.Add(new Run("Mega"));
-        brandText.Inlines.Add(new Run("VPN") { Foreground = new SolidColorBrush(Color.FromRgb(8, 106, 242)) });
+        brandText.Inlines.Add(new Run("Lorvo"));
+        brandText.Inlines.Add(new Run("Vex") { Foreground = new SolidColorBrush(Color.FromRgb(8, 106, 242)) });
         brand.Children.Add(brandText);
         stack.Children.Add(brand);
         stack.Children.Add(new TextBlock
