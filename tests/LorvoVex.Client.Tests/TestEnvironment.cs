@@ -59,6 +59,22 @@ internal static class TestEnvironment
         return main;
     }
 
+    /// <summary>
+    /// Runs a test body against a freshly started client and always shuts it down after.
+    /// </summary>
+    public static async Task RunAsync(Func<MainViewModel, Task> body, Action<JsonObject>? settings = null)
+    {
+        var main = await StartAsync(settings);
+        try
+        {
+            await body(main);
+        }
+        finally
+        {
+            await main.ShutdownAsync();
+        }
+    }
+
     public static async Task SignInAsync(MainViewModel main, string userId, string password)
     {
         var login = Assert.IsType<LoginViewModel>(main.CurrentViewModel);

@@ -10,38 +10,36 @@ namespace LorvoVex.Client.Tests;
 /// </summary>
 public class UpdateTests
 {
-    private static async Task<(MainViewModel Main, Func<bool> Approved)> StartWatchingShutdownAsync()
-    {
-        var main = await TestEnvironment.StartAsync();
-        bool approved = false;
-        main.ApplicationExitService.ShutdownApprovedAsync += () =>
+    /// <summary>
+    /// Runs the update check on a client whose shutdown approval is recorded instead of carried
+    /// out, and hands the body the client and whether shutdown was approved.
+    /// </summary>
+    private static Task CheckForUpdateAsync(Func<MainViewModel, bool, Task> body) =>
+        TestEnvironment.RunAsync(async main =>
         {
-            approved = true;
-            return Task.CompletedTask;
-        };
-        return (main, () => approved);
-    }
+            bool approved = false;
+            main.ApplicationExitService.ShutdownApprovedAsync += () =>
+            {
+                approved = true;
+                return Task.CompletedTask;
+            };
+            await main.SettingsViewModel.ShowVersionCommand.ExecuteAsync(null);
+            await body(main, approved);
+        });
 
     [Fact]
     public async Task Newer_signed_version_is_handed_to_the_shell_and_shutdown_approved()
     {
-        var (main, approved) = await StartWatchingShutdownAsync();
-        try
+        await CheckForUpdateAsync(async (main, approved) =>
         {
-            await main.SettingsViewModel.ShowVersionCommand.ExecuteAsync(null);
-
-            Assert.True(approved());
+            Assert.True(approved);
             Assert.True(main.ApplicationExitService.IsShutdownInProgress);
             await TestEnvironment.WaitUntilAsync(() => TestEnvironment.ShellOpened().Length == 1);
             string installer = TestEnvironment.ShellOpened()[0];
             Assert.EndsWith("LorvoVexSetup-1.1.0.exe", installer);
             // The installer outlives this process, so its staged file is kept.
             Assert.True(File.Exists(installer));
-        }
-        finally
-        {
-            await main.ShutdownAsync();
-        }
+        });
     }
 
     [Fact]
@@ -49,19 +47,19 @@ public class UpdateTests
     {
         using var otherKey = RSA.Create(2048);
         File.WriteAllText(TestEnvironment.SigningKeyBesideProgram, otherKey.ExportSubjectPublicKeyInfoPem());
-        var (main, approved) = await StartWatchingShutdownAsync();
         try
         {
-            await main.SettingsViewModel.ShowVersionCommand.ExecuteAsync(null);
-
-            Assert.Equal("공식 업데이트 파일인지 확인하지 못해 설치하지 않았습니다.", main.SettingsViewModel.StatusMessage);
-            Assert.False(approved());
-            Assert.Empty(TestEnvironment.ShellOpened());
+            await CheckForUpdateAsync((main, approved) =>
+            {
+                Assert.Equal("공식 업데이트 파일인지 확인하지 못해 설치하지 않았습니다.", main.SettingsViewModel.StatusMessage);
+                Assert.False(approved);
+                Assert.Empty(TestEnvironment.ShellOpened());
+                return Task.CompletedTask;
+            });
         }
         finally
         {
             TestEnvironment.InstallSigningKey();
-            await main.ShutdownAsync();
         }
     }
 
@@ -69,42 +67,37 @@ public class UpdateTests
     public async Task Same_version_means_no_update()
     {
         using var same = TestEnvironment.EditStubData(data => data["client_version"]!["current_version"] = "1.0.0");
-        var (main, approved) = await StartWatchingShutdownAsync();
-        try
+        await CheckForUpdateAsync((main, approved) =>
         {
-            await main.SettingsViewModel.ShowVersionCommand.ExecuteAsync(null);
             Assert.Equal("현재 버전은 v1.0.0입니다. 새 업데이트가 없습니다.", main.SettingsViewModel.StatusMessage);
-            Assert.False(approved());
-        }
-        finally
-        {
-            await main.ShutdownAsync();
-        }
+            Assert.False(approved);
+            return Task.CompletedTask;
+        });
     }
 
     [Fact]
     public async Task Without_the_key_file_the_user_is_sent_to_a_manual_download()
     {
         File.Delete(TestEnvironment.SigningKeyBesideProgram);
-        var (main, approved) = await StartWatchingShutdownAsync();
         try
         {
-            await main.SettingsViewModel.ShowVersionCommand.ExecuteAsync(null);
-            Assert.StartsWith("앱에서 설치할 수 없는 버전입니다.", main.SettingsViewModel.StatusMessage);
-            Assert.False(approved());
+            await CheckForUpdateAsync((main, approved) =>
+            {
+                Assert.StartsWith("앱에서 설치할 수 없는 버전입니다.", main.SettingsViewModel.StatusMessage);
+                Assert.False(approved);
+                return Task.CompletedTask;
+            });
         }
         finally
         {
             TestEnvironment.InstallSigningKey();
-            await main.ShutdownAsync();
         }
     }
 
     [Fact]
     public async Task Cancelling_before_the_download_ends_says_so()
     {
-        var (main, approved) = await StartWatchingShutdownAsync();
-        try
+        await TestEnvironment.RunAsync(async main =>
         {
             var settings = main.SettingsViewModel;
             Task checking = settings.ShowVersionCommand.ExecuteAsync(null);
@@ -113,13 +106,9 @@ public class UpdateTests
             await checking;
 
             Assert.Equal("업데이트를 취소했습니다.", settings.StatusMessage);
-            Assert.False(approved());
+            Assert.False(main.ApplicationExitService.IsShutdownInProgress);
             Assert.False(settings.CanCancelUpdate);
-        }
-        finally
-        {
-            await main.ShutdownAsync();
-        }
+        });
     }
 
     [Fact]
