@@ -14,11 +14,11 @@ public class DashboardTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "bob", "bob-pass-2");
-        Assert.Same(main.DashboardViewModel, main.CurrentViewModel);
-        Assert.False(main.DashboardViewModel.CanUseConnectionControl);
-        Assert.False(main.DashboardViewModel.ConnectCommand.CanExecute(null));
-        Assert.Equal("이용 가능한 VPN 상품이 없습니다.", main.DashboardViewModel.StatusMessage);
+            await TestEnvironment.SignInAsync(main, "bob", "bob-pass-2");
+            Assert.Same(main.DashboardViewModel, main.CurrentViewModel);
+            Assert.False(main.DashboardViewModel.CanUseConnectionControl);
+            Assert.False(main.DashboardViewModel.ConnectCommand.CanExecute(null));
+            Assert.Equal("이용 가능한 VPN 상품이 없습니다.", main.DashboardViewModel.StatusMessage);
         });
     }
 
@@ -27,9 +27,9 @@ public class DashboardTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        Assert.IsType<LoginViewModel>(main.CurrentViewModel).AutoConnectOnLaunch = true;
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionState == VpnConnectionStatus.Connected);
+            Assert.IsType<LoginViewModel>(main.CurrentViewModel).AutoConnectOnLaunch = true;
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionState == VpnConnectionStatus.Connected);
         });
     }
 
@@ -38,12 +38,12 @@ public class DashboardTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        Assert.Equal("0 / 3", main.DashboardViewModel.ConnectionsText);
-        using var changed = TestEnvironment.EditStubData(data =>
-        {
-            TestEnvironment.StubUser(data, "alice")["current_connections"] = 1;
-            TestEnvironment.StubUser(data, "alice")["product_name"] = "LorvoVex Family";
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            Assert.Equal("0 / 3", main.DashboardViewModel.ConnectionsText);
+            using var changed = TestEnvironment.EditStubData(data =>
+            {
+                TestEnvironment.StubUser(data, "alice")["current_connections"] = 1;
+                TestEnvironment.StubUser(data, "alice")["product_name"] = "LorvoVex Family";
         });
         // Hiding stops the refresh and restoring the window on the dashboard starts it again.
         main.NotifyWindowHidden();
@@ -59,11 +59,11 @@ public class DashboardTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        main.SettingsViewModel.ShowConnectionTime = false;
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
-        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.TrafficText.Length > 0);
-        Assert.Equal(string.Empty, main.DashboardViewModel.ConnectedTime);
+            main.SettingsViewModel.ShowConnectionTime = false;
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
+            await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.TrafficText.Length > 0);
+            Assert.Equal(string.Empty, main.DashboardViewModel.ConnectedTime);
         });
     }
 }

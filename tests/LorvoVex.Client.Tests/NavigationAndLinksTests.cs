@@ -35,13 +35,13 @@ public class NavigationAndLinksTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        var settings = main.SettingsViewModel;
-        // The start-up sync already failed to enable it at load.
-        Assert.False(settings.RunAtWindowsStartup);
-        settings.RunAtWindowsStartup = true;
-        await TestEnvironment.WaitUntilAsync(() => settings.CanChangeStartupSetting && !settings.RunAtWindowsStartup);
-        Assert.False(main.AppSettings.RunAtWindowsStartup);
-        Assert.Equal("Windows 시작 시 실행을 설정하지 못했습니다.", settings.StatusMessage);
+            var settings = main.SettingsViewModel;
+            // The start-up sync already failed to enable it at load.
+            Assert.False(settings.RunAtWindowsStartup);
+            settings.RunAtWindowsStartup = true;
+            await TestEnvironment.WaitUntilAsync(() => settings.CanChangeStartupSetting && !settings.RunAtWindowsStartup);
+            Assert.False(main.AppSettings.RunAtWindowsStartup);
+            Assert.Equal("Windows 시작 시 실행을 설정하지 못했습니다.", settings.StatusMessage);
         });
     }
 
@@ -50,21 +50,21 @@ public class NavigationAndLinksTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        var login = Assert.IsType<LoginViewModel>(main.CurrentViewModel);
-        login.RegisterCommand.Execute(null);
-        await TestEnvironment.WaitUntilAsync(() => TestEnvironment.ShellOpened().Contains(main.AppSettings.RegisterUrl));
-        Assert.Equal(string.Empty, login.StatusMessage);
-
-        Environment.SetEnvironmentVariable("PATH", "/nonexistent");
-        try
-        {
+            var login = Assert.IsType<LoginViewModel>(main.CurrentViewModel);
             login.RegisterCommand.Execute(null);
-            Assert.Equal("회원가입 페이지를 열 수 없습니다.", login.StatusMessage);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", TestEnvironment.ShellPath);
-        }
+            await TestEnvironment.WaitUntilAsync(() => TestEnvironment.ShellOpened().Contains(main.AppSettings.RegisterUrl));
+            Assert.Equal(string.Empty, login.StatusMessage);
+
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            try
+            {
+                login.RegisterCommand.Execute(null);
+                Assert.Equal("회원가입 페이지를 열 수 없습니다.", login.StatusMessage);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", TestEnvironment.ShellPath);
+            }
         });
     }
 
@@ -73,19 +73,19 @@ public class NavigationAndLinksTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        var settings = main.SettingsViewModel;
-        settings.OpenMyPageCommand.Execute(null);
-        Assert.Equal("마이페이지를 열었습니다.", settings.StatusMessage);
-        settings.OpenSupportCommand.Execute(null);
-        Assert.Equal("고객센터 페이지를 열었습니다.", settings.StatusMessage);
-        settings.OpenLogFolderCommand.Execute(null);
-        Assert.Equal("로그 폴더를 열었습니다.", settings.StatusMessage);
+            var settings = main.SettingsViewModel;
+            settings.OpenMyPageCommand.Execute(null);
+            Assert.Equal("마이페이지를 열었습니다.", settings.StatusMessage);
+            settings.OpenSupportCommand.Execute(null);
+            Assert.Equal("고객센터 페이지를 열었습니다.", settings.StatusMessage);
+            settings.OpenLogFolderCommand.Execute(null);
+            Assert.Equal("로그 폴더를 열었습니다.", settings.StatusMessage);
 
-        string logFolder = Path.Combine(TestEnvironment.SettingsFolder, "Logs");
-        await TestEnvironment.WaitUntilAsync(() => TestEnvironment.ShellOpened().Length == 3);
-        Assert.Equal(
-            new[] { main.AppSettings.MyPageUrl, main.AppSettings.SupportUrl, logFolder }.Order(),
-            TestEnvironment.ShellOpened().Order());
+            string logFolder = Path.Combine(TestEnvironment.SettingsFolder, "Logs");
+            await TestEnvironment.WaitUntilAsync(() => TestEnvironment.ShellOpened().Length == 3);
+            Assert.Equal(
+                new[] { main.AppSettings.MyPageUrl, main.AppSettings.SupportUrl, logFolder }.Order(),
+                TestEnvironment.ShellOpened().Order());
         });
     }
 }

@@ -17,16 +17,16 @@ public class SignInTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        Assert.IsType<LoginViewModel>(main.CurrentViewModel).IsUserIdSaved = true;
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            Assert.IsType<LoginViewModel>(main.CurrentViewModel).IsUserIdSaved = true;
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
 
-        Assert.Same(main.DashboardViewModel, main.CurrentViewModel);
-        Assert.Equal(("alice", "alice-pass-1"), (main.AuthSession.UserId, main.AuthSession.Password));
-        Assert.Equal("alice", main.AuthSession.Account?.VpnId);
-        Assert.Equal("alice", main.AppSettings.SavedUserId);
-        Assert.Equal("LorvoVex Premium", main.DashboardViewModel.ProductName);
-        Assert.Equal("198.51.100.23", main.DashboardViewModel.PublicIp);
-        Assert.True(main.DashboardViewModel.CanUseConnectionControl);
+            Assert.Same(main.DashboardViewModel, main.CurrentViewModel);
+            Assert.Equal(("alice", "alice-pass-1"), (main.AuthSession.UserId, main.AuthSession.Password));
+            Assert.Equal("alice", main.AuthSession.Account?.VpnId);
+            Assert.Equal("alice", main.AppSettings.SavedUserId);
+            Assert.Equal("LorvoVex Premium", main.DashboardViewModel.ProductName);
+            Assert.Equal("198.51.100.23", main.DashboardViewModel.PublicIp);
+            Assert.True(main.DashboardViewModel.CanUseConnectionControl);
         });
     }
 
@@ -39,10 +39,10 @@ public class SignInTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, userId, password);
-        var login = Assert.IsType<LoginViewModel>(main.CurrentViewModel);
-        Assert.Equal(message, login.StatusMessage);
-        Assert.False(main.AuthSession.HasCredentials);
+            await TestEnvironment.SignInAsync(main, userId, password);
+            var login = Assert.IsType<LoginViewModel>(main.CurrentViewModel);
+            Assert.Equal(message, login.StatusMessage);
+            Assert.False(main.AuthSession.HasCredentials);
         });
     }
 
@@ -51,8 +51,8 @@ public class SignInTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        Assert.Equal("보안을 위해 HTTPS API 주소만 사용할 수 있습니다.", Assert.IsType<LoginViewModel>(main.CurrentViewModel).StatusMessage);
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            Assert.Equal("보안을 위해 HTTPS API 주소만 사용할 수 있습니다.", Assert.IsType<LoginViewModel>(main.CurrentViewModel).StatusMessage);
         }, settings => settings["ApiBaseUrl"] = "http://vpn-portal.example/api/v1");
     }
 
@@ -62,13 +62,13 @@ public class SignInTests
         using var shortTokens = TestEnvironment.EditStubData(data => data["token_lifetime_seconds"]!["access"] = 1);
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        await Task.Delay(1500);
-        using var changed = TestEnvironment.EditStubData(data => TestEnvironment.StubUser(data, "alice")["current_connections"] = 2);
-        main.NotifyWindowHidden();
-        main.NotifyWindowRestored();
-        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionsText == "2 / 3");
-        Assert.NotEqual("다시 로그인해 주세요.", main.DashboardViewModel.StatusMessage);
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await Task.Delay(1500);
+            using var changed = TestEnvironment.EditStubData(data => TestEnvironment.StubUser(data, "alice")["current_connections"] = 2);
+            main.NotifyWindowHidden();
+            main.NotifyWindowRestored();
+            await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionsText == "2 / 3");
+            Assert.NotEqual("다시 로그인해 주세요.", main.DashboardViewModel.StatusMessage);
         });
     }
 
@@ -82,11 +82,11 @@ public class SignInTests
         });
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        await Task.Delay(1500);
-        main.NotifyWindowHidden();
-        main.NotifyWindowRestored();
-        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.StatusMessage == "다시 로그인해 주세요.");
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await Task.Delay(1500);
+            main.NotifyWindowHidden();
+            main.NotifyWindowRestored();
+            await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.StatusMessage == "다시 로그인해 주세요.");
         });
     }
 
@@ -95,24 +95,24 @@ public class SignInTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        // The confirmation is a WPF message box, which cannot show here: the user says yes.
-        typeof(SettingsViewModel).GetField("confirmLogout", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(main.SettingsViewModel, new Func<bool>(() => true));
-        var tokenStore = (TokenStore)typeof(MainViewModel).GetField("tokenStore", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!;
-        string oldToken = tokenStore.AccessToken;
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            // The confirmation is a WPF message box, which cannot show here: the user says yes.
+            typeof(SettingsViewModel).GetField("confirmLogout", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .SetValue(main.SettingsViewModel, new Func<bool>(() => true));
+            var tokenStore = (TokenStore)typeof(MainViewModel).GetField("tokenStore", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!;
+            string oldToken = tokenStore.AccessToken;
 
-        main.NavigationService.NavigateTo<SettingsViewModel>();
-        await main.SettingsViewModel.LogoutCommand.ExecuteAsync(null);
+            main.NavigationService.NavigateTo<SettingsViewModel>();
+            await main.SettingsViewModel.LogoutCommand.ExecuteAsync(null);
 
-        Assert.IsType<LoginViewModel>(main.CurrentViewModel);
-        Assert.False(main.AuthSession.HasCredentials);
-        Assert.Null(main.AuthSession.Account);
-        Assert.Equal((string.Empty, string.Empty), (tokenStore.AccessToken, tokenStore.RefreshToken));
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://vpn-portal.example/api/v1/account");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", oldToken);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(request)).StatusCode);
+            Assert.IsType<LoginViewModel>(main.CurrentViewModel);
+            Assert.False(main.AuthSession.HasCredentials);
+            Assert.Null(main.AuthSession.Account);
+            Assert.Equal((string.Empty, string.Empty), (tokenStore.AccessToken, tokenStore.RefreshToken));
+            using var http = new HttpClient();
+            using var request = new HttpRequestMessage(HttpMethod.Get, "https://vpn-portal.example/api/v1/account");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", oldToken);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(request)).StatusCode);
         });
     }
 }

@@ -20,25 +20,25 @@ public class VpnConnectionTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        var dashboard = main.DashboardViewModel;
-        await dashboard.ConnectCommand.ExecuteAsync(null);
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            var dashboard = main.DashboardViewModel;
+            await dashboard.ConnectCommand.ExecuteAsync(null);
 
-        Assert.Equal(VpnConnectionStatus.Connected, dashboard.ConnectionState);
-        Assert.Equal("연결 끊기", dashboard.ConnectButtonText);
-        Assert.Single(OpenVpnProcesses());
-        // The echo service answers the address it sees, which here is this machine.
-        Assert.Equal("127.0.0.1", dashboard.PublicIp);
-        Assert.False(File.Exists(DataFile("openvpn-credentials.txt")));
-        Assert.Contains("remote kr1.vpn-portal.example 1194", File.ReadAllText(DataFile("openvpn-client.ovpn")));
-        await TestEnvironment.WaitUntilAsync(() => dashboard.ConnectedTime.Length > 0);
-        Assert.Contains("Initialization Sequence Completed", File.ReadAllText(Path.Combine(TestEnvironment.SettingsFolder, "Logs", "openvpn.log")));
+            Assert.Equal(VpnConnectionStatus.Connected, dashboard.ConnectionState);
+            Assert.Equal("연결 끊기", dashboard.ConnectButtonText);
+            Assert.Single(OpenVpnProcesses());
+            // The echo service answers the address it sees, which here is this machine.
+            Assert.Equal("127.0.0.1", dashboard.PublicIp);
+            Assert.False(File.Exists(DataFile("openvpn-credentials.txt")));
+            Assert.Contains("remote kr1.vpn-portal.example 1194", File.ReadAllText(DataFile("openvpn-client.ovpn")));
+            await TestEnvironment.WaitUntilAsync(() => dashboard.ConnectedTime.Length > 0);
+            Assert.Contains("Initialization Sequence Completed", File.ReadAllText(Path.Combine(TestEnvironment.SettingsFolder, "Logs", "openvpn.log")));
 
-        await dashboard.ConnectCommand.ExecuteAsync(null);
-        Assert.Equal(VpnConnectionStatus.Disconnected, dashboard.ConnectionState);
-        Assert.Empty(OpenVpnProcesses());
-        Assert.False(File.Exists(DataFile("openvpn-client.ovpn")));
-        Assert.Equal("198.51.100.23", dashboard.PublicIp);
+            await dashboard.ConnectCommand.ExecuteAsync(null);
+            Assert.Equal(VpnConnectionStatus.Disconnected, dashboard.ConnectionState);
+            Assert.Empty(OpenVpnProcesses());
+            Assert.False(File.Exists(DataFile("openvpn-client.ovpn")));
+            Assert.Equal("198.51.100.23", dashboard.PublicIp);
         });
     }
 
@@ -47,14 +47,14 @@ public class VpnConnectionTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        main.AuthSession.SetCredentials("alice", string.Empty, main.AuthSession.Account);
-        await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            main.AuthSession.SetCredentials("alice", string.Empty, main.AuthSession.Account);
+            await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
 
-        Assert.Equal(VpnConnectionStatus.Disconnected, main.DashboardViewModel.ConnectionState);
-        Assert.Equal(ApiErrorMessageMapper.ToVpnMessage("AUTH_FAILED"), main.DashboardViewModel.StatusMessage);
-        Assert.Empty(OpenVpnProcesses());
-        Assert.False(File.Exists(DataFile("openvpn-credentials.txt")));
+            Assert.Equal(VpnConnectionStatus.Disconnected, main.DashboardViewModel.ConnectionState);
+            Assert.Equal(ApiErrorMessageMapper.ToVpnMessage("AUTH_FAILED"), main.DashboardViewModel.StatusMessage);
+            Assert.Empty(OpenVpnProcesses());
+            Assert.False(File.Exists(DataFile("openvpn-credentials.txt")));
         });
     }
 
@@ -73,17 +73,17 @@ public class VpnConnectionTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
-        Assert.Equal(VpnConnectionStatus.Connected, main.DashboardViewModel.ConnectionState);
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
+            Assert.Equal(VpnConnectionStatus.Connected, main.DashboardViewModel.ConnectionState);
 
-        foreach (var process in OpenVpnProcesses())
-        {
-            process.Kill(entireProcessTree: true);
-        }
+            foreach (var process in OpenVpnProcesses())
+            {
+                process.Kill(entireProcessTree: true);
+            }
 
-        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionState == VpnConnectionStatus.Disconnected);
-        Assert.Equal("VPN 연결이 끊어졌습니다.", main.DashboardViewModel.StatusMessage);
+            await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ConnectionState == VpnConnectionStatus.Disconnected);
+            Assert.Equal("VPN 연결이 끊어졌습니다.", main.DashboardViewModel.StatusMessage);
         });
     }
 
@@ -92,18 +92,18 @@ public class VpnConnectionTests
     {
         await TestEnvironment.RunAsync(async main =>
         {
-        await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
-        var dashboard = main.DashboardViewModel;
-        Task connecting = dashboard.ConnectCommand.ExecuteAsync(null);
-        await TestEnvironment.WaitUntilAsync(() => OpenVpnProcesses().Length > 0);
-        Assert.Equal("취소", dashboard.ConnectButtonText);
-        Assert.True(dashboard.ConnectCommand.CanExecute(null));
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            var dashboard = main.DashboardViewModel;
+            Task connecting = dashboard.ConnectCommand.ExecuteAsync(null);
+            await TestEnvironment.WaitUntilAsync(() => OpenVpnProcesses().Length > 0);
+            Assert.Equal("취소", dashboard.ConnectButtonText);
+            Assert.True(dashboard.ConnectCommand.CanExecute(null));
 
-        await dashboard.ConnectCommand.ExecuteAsync(null);
-        await connecting;
-        Assert.Equal(VpnConnectionStatus.Disconnected, dashboard.ConnectionState);
-        Assert.Equal("연결을 취소했습니다.", dashboard.StatusMessage);
-        Assert.Empty(OpenVpnProcesses());
+            await dashboard.ConnectCommand.ExecuteAsync(null);
+            await connecting;
+            Assert.Equal(VpnConnectionStatus.Disconnected, dashboard.ConnectionState);
+            Assert.Equal("연결을 취소했습니다.", dashboard.StatusMessage);
+            Assert.Empty(OpenVpnProcesses());
         });
     }
 }
