@@ -165,19 +165,13 @@ public sealed class LorvoVexApiClient(ApiOptions options, TokenStore tokenStore)
     private static ApiException TokenExpired() =>
         new("TOKEN_EXPIRED", ApiErrorMessageMapper.ToLoginMessage("TOKEN_EXPIRED"));
 
-    private sealed class LoginResponse
+    private sealed class LoginResponse : RefreshResponse
     {
-        [JsonPropertyName("access_token")]
-        public string AccessToken { get; set; } = string.Empty;
-
-        [JsonPropertyName("refresh_token")]
-        public string RefreshToken { get; set; } = string.Empty;
-
         [JsonPropertyName("account")]
         public ApiAccountInfo? Account { get; set; }
     }
 
-    private sealed class RefreshResponse
+    private class RefreshResponse
     {
         [JsonPropertyName("access_token")]
         public string AccessToken { get; set; } = string.Empty;
