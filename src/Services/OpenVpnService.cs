@@ -139,6 +139,8 @@ public sealed class OpenVpnService(AuthSessionService authSession) : IVpnService
     private void WriteConfigFiles(VpnConfigInfo config)
     {
         Directory.CreateDirectory(DataDirectory);
+        // Made once here rather than for every line that openvpn.exe prints.
+        Directory.CreateDirectory(AppLog.LogDirectory);
         var builder = new StringBuilder();
         builder.AppendLine("client");
         builder.AppendLine("dev tun");
@@ -259,7 +261,6 @@ public sealed class OpenVpnService(AuthSessionService authSession) : IVpnService
         {
             lock (logSync)
             {
-                Directory.CreateDirectory(AppLog.LogDirectory);
                 File.AppendAllText(Path.Combine(AppLog.LogDirectory, "openvpn.log"), line + Environment.NewLine);
             }
         }
