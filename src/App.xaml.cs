@@ -14,6 +14,8 @@ public partial class App : Application
     private const string InstanceName = "LorvoVex.Client.Instance";
     private const string ActivationEventName = "LorvoVex.Client.Activate";
     private Mutex? instanceMutex;
+    private MainViewModel? mainViewModel;
+    private TrayIconService? trayIcon;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -29,11 +31,11 @@ public partial class App : Application
             return;
         }
 
-        var mainViewModel = new MainViewModel();
+        var mainViewModel = this.mainViewModel = new MainViewModel();
         var window = new MainWindow(mainViewModel);
         MainWindow = window;
         activationService.Listen(window);
-        var trayIcon = new TrayIconService(window, mainViewModel);
+        var trayIcon = this.trayIcon = new TrayIconService(window, mainViewModel);
         trayIcon.ExitRequested += () => _ = mainViewModel.ApplicationExitService.RequestExitAsync();
         mainViewModel.ApplicationExitService.ShutdownApprovedAsync += async () =>
         {
@@ -52,5 +54,22 @@ public partial class App : Application
 
         window.Show();
         await mainViewModel.InitializeAsync();
+    }
+
+    /// <summary>
+    /// Windows is signing out or shutting down: the window closes without the exit dialog.
+    /// </summary>
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        mainViewModel?.ApplicationExitService.AllowShutdownWithoutPrompt();
+        base.OnSessionEnding(e);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // After an approved exit ShutdownAsync already ran, so both calls do nothing then.
+        mainViewModel?.Dispose();
+        trayIcon?.Dispose();
+        base.OnExit(e);
     }
 }

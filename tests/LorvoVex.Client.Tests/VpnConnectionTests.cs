@@ -43,6 +43,23 @@ public class VpnConnectionTests
     }
 
     [Fact]
+    public async Task Dispose_while_connected_ends_the_process_and_forgets_the_session()
+    {
+        await TestEnvironment.RunAsync(async main =>
+        {
+            await TestEnvironment.SignInAsync(main, "alice", "alice-pass-1");
+            await main.DashboardViewModel.ConnectCommand.ExecuteAsync(null);
+            Assert.Single(OpenVpnProcesses());
+
+            main.Dispose();
+            await TestEnvironment.WaitUntilAsync(() => OpenVpnProcesses().Length == 0);
+            Assert.False(File.Exists(DataFile("openvpn-client.ovpn")));
+            Assert.False(File.Exists(DataFile("openvpn-credentials.txt")));
+            Assert.False(main.AuthSession.HasCredentials);
+        });
+    }
+
+    [Fact]
     public async Task Empty_password_ends_in_the_auth_failed_message()
     {
         await TestEnvironment.RunAsync(async main =>
