@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows;
 using System.Windows.Forms;
-using LorvoVex.Client.Models;
 using LorvoVex.Client.ViewModels;
 
 namespace LorvoVex.Client.Services;
@@ -105,22 +104,12 @@ public sealed class TrayIconService : IDisposable
     {
         connectionMenuItem.Enabled = mainViewModel.DashboardViewModel.ConnectCommand.CanExecute(null);
         statusMenuItem.Text = $"현재 상태: {GetStatusText()}";
-        connectionMenuItem.Text = mainViewModel.DashboardViewModel.ConnectionState switch
-        {
-            VpnConnectionStatus.Connecting => "취소",
-            VpnConnectionStatus.Connected => "연결 끊기",
-            _ => "연결하기"
-        };
+        connectionMenuItem.Text = mainViewModel.DashboardViewModel.ConnectButtonText;
     }
 
     private string GetStatusText()
     {
-        return mainViewModel.DashboardViewModel.ConnectionState switch
-        {
-            VpnConnectionStatus.Connecting => "연결 중",
-            VpnConnectionStatus.Connected => "연결됨",
-            _ => "연결 안됨"
-        };
+        return mainViewModel.DashboardViewModel.ConnectionStateText;
     }
 
     public void Dispose()
