@@ -127,7 +127,8 @@ namespace LorvoVex.Client.Models
         {
             return FirstNonEmpty(
                 ProductStatus,
-                GetStringFromElement(ActiveProduct, "product_status", "status"),
+                // A plain string in active_product names the product, not its status.
+                ActiveProduct.ValueKind == JsonValueKind.Object ? GetStringFromObject(ActiveProduct, "product_status", "status") : string.Empty,
                 GetExtensionString("product_status", "subscription_status", "plan_status"));
         }
 

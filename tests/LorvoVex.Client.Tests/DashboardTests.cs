@@ -51,6 +51,19 @@ public class DashboardTests
         await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ProductName == "LorvoVex Family");
         Assert.Equal("1 / 3", main.DashboardViewModel.ConnectionsText);
         Assert.Equal("LorvoVex Family", main.AuthSession.Account?.ProductName);
+
+        // active_product may arrive as a plain string naming the product, with no status at all.
+        using var plainProduct = TestEnvironment.EditStubData(data =>
+        {
+            var alice = TestEnvironment.StubUser(data, "alice");
+            alice.Remove("product_name");
+            alice.Remove("product_status");
+            alice["active_product"] = "LorvoVex Solo";
+        });
+        main.NotifyWindowHidden();
+        main.NotifyWindowRestored();
+        await TestEnvironment.WaitUntilAsync(() => main.DashboardViewModel.ProductName == "LorvoVex Solo");
+        Assert.Equal(string.Empty, main.DashboardViewModel.ProductStatus);
         });
     }
 
