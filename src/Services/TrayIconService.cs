@@ -122,6 +122,8 @@ public sealed class TrayIconService : IDisposable
         mainViewModel.DashboardViewModel.PropertyChanged -= OnDashboardPropertyChanged;
         // Hidden before disposal so the icon leaves the tray at once.
         notifyIcon.Visible = false;
+        // Disposing the NotifyIcon only lets go of its menu, so the menu is disposed here.
+        notifyIcon.ContextMenuStrip?.Dispose();
         notifyIcon.Dispose();
         // Disposed after the NotifyIcon that draws it.
         trayIcon.Dispose();
