@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -67,7 +66,7 @@ public sealed class SettingsViewModel : BaseViewModel
         LogoutCommand = new AsyncRelayCommand(LogoutAsync);
         ExitApplicationCommand = new AsyncRelayCommand(() => this.applicationExitService.RequestExitAsync());
         ShowVersionCommand = new AsyncRelayCommand(CheckVersionAsync);
-        ((INotifyPropertyChanged)ShowVersionCommand).PropertyChanged += (_, e) =>
+        ShowVersionCommand.PropertyChanged += (_, e) =>
         {
             // CanCancelUpdate depends on the command's CanBeCanceled, so its change is relayed to
             // the view.
