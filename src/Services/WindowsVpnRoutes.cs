@@ -94,11 +94,11 @@ internal static class WindowsVpnRoutes
             var vpnSplitMetric = BestMetric(split);
             // Holds the tunnel's metric at the prefix that decided the half: /1 if any /1 route
             // exists, else /0. Null means the tunnel has no route there.
-            var vpnPrefixLength = split is [] ? vpnDefaultMetric : vpnSplitMetric;
+            var vpnSelectedPrefixMetric = split is [] ? vpnDefaultMetric : vpnSplitMetric;
             return new HalfRoute(
                 interfaces.Contains((uint)index)
                     ? interfaces.Length == 1 ? RouteOutcome.VpnSelected : RouteOutcome.MetricTie
-                    : vpnPrefixLength is null
+                    : vpnSelectedPrefixMetric is null
                         ? RouteOutcome.NoVpnRouteAtSelectedPrefix
                         : RouteOutcome.OtherInterfacePreferred,
                 split.Length != 0 ? 1 : 0,
