@@ -34,7 +34,7 @@ public sealed class AppSettingsService : INotifyPropertyChanged, IDisposable
     private string myPageUrl = "https://vpn-portal.example/shop/mypage.php";
     private string passwordLostUrl = "https://vpn-portal.example/bbs/password_lost.php";
     private const string DefaultSupportUrl = "https://vpn-portal.example/bbs/qalist.php";
-    private string supportUrl = "https://vpn-portal.example/bbs/qalist.php";
+    private string supportUrl = DefaultSupportUrl;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -445,7 +445,7 @@ public sealed class AppSettingsService : INotifyPropertyChanged, IDisposable
         public string RegisterUrl { get; set; } = "https://vpn-portal.example/bbs/register.php";
         public string MyPageUrl { get; set; } = "https://vpn-portal.example/shop/mypage.php";
         public string PasswordLostUrl { get; set; } = "https://vpn-portal.example/bbs/password_lost.php";
-        public string SupportUrl { get; set; } = "https://vpn-portal.example/bbs/qalist.php";
+        public string SupportUrl { get; set; } = DefaultSupportUrl;
         public bool AllowInsecureHttpForDebug { get; set; }
         public bool UseMockAuthFallback { get; set; }
     }
