@@ -179,10 +179,7 @@ namespace LorvoVex.Client.Models
 
             // Only the first of these keys found is inspected, even if a later key holds a
             // different value.
-            var explicitElement = GetExtensionElement("active_product", "has_active_product", "has_product");
-            var explicitKind = explicitElement.HasValue
-                ? explicitElement.Value.ValueKind
-                : default(JsonValueKind?);
+            var explicitKind = GetExtensionElement("active_product", "has_active_product", "has_product")?.ValueKind;
 
             // With no matching key, explicitKind is null, so neither comparison holds and the
             // result is false.
