@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Threading.Tasks;
 using LorvoVex.Client.Models;
 
@@ -9,7 +10,7 @@ namespace LorvoVex.Client.Services
         /// Both success and failure, with the failure's code and message, come back as an
         /// AuthResult.
         /// </summary>
-        Task<AuthResult> LoginAsync(string userId, string password, System.Threading.CancellationToken cancellationToken);
-        Task LogoutAsync(System.Threading.CancellationToken cancellationToken);
+        Task<AuthResult> LoginAsync(string userId, string password, CancellationToken cancellationToken);
+        Task LogoutAsync(CancellationToken cancellationToken);
     }
 }

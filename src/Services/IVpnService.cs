@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using LorvoVex.Client.Models;
 
@@ -11,7 +12,7 @@ namespace LorvoVex.Client.Services
         /// DisconnectAsync return.
         /// </summary>
         event EventHandler<VpnConnectionResult> ConnectionStatusChanged;
-        Task<VpnConnectionResult> ConnectAsync(System.Threading.CancellationToken cancellationToken);
-        Task<VpnConnectionResult> DisconnectAsync(System.Threading.CancellationToken cancellationToken);
+        Task<VpnConnectionResult> ConnectAsync(CancellationToken cancellationToken);
+        Task<VpnConnectionResult> DisconnectAsync(CancellationToken cancellationToken);
     }
 }
