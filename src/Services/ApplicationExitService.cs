@@ -1,5 +1,6 @@
 using LorvoVex.Client.Models;
 using LorvoVex.Client.ViewModels;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -174,7 +175,7 @@ public sealed class ApplicationExitService
     /// Kept out of the update path's body so that path compiles and runs where WPF is not
     /// loaded; WPF is reached only when no handler takes the shutdown.
     /// </summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ShutdownApplication() => Application.Current?.Shutdown();
 
     /// <summary>
