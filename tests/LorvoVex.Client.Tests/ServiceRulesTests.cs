@@ -8,10 +8,10 @@ using RouteOutcome = LorvoVex.Client.Services.WindowsVpnRoutes.RouteOutcome;
 namespace LorvoVex.Client.Tests;
 
 /// <summary>
-/// The rules that the first commit already holds: error messages, account fallbacks, the settings
+/// Rules the services and models hold on their own: error messages, account fallbacks, the settings
 /// file and the route check.
 /// </summary>
-public class FirstCommitRulesTests
+public class ServiceRulesTests
 {
     [Fact]
     public void Error_codes_are_normalized_before_the_tables_are_read()
