@@ -3,8 +3,8 @@ using System.IO;
 namespace LorvoVex.Client.Services;
 
 /// <summary>
-/// Appends lines to %AppData%\LorvoVex\Logs\app.log for the services added beside the ones that
-/// keep their own writer. A failure to log is swallowed so logging never breaks the caller.
+/// Appends lines to %AppData%\LorvoVex\Logs\app.log for the services without a log writer of their
+/// own. A failure to log is swallowed so logging never breaks the caller.
 /// </summary>
 internal static class AppLog
 {
