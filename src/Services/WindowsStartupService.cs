@@ -55,7 +55,6 @@ public sealed class WindowsStartupService
             RemoveLegacyRegistryEntry();
 
             var executablePath = ResolveExecutablePath();
-            WindowsStartupState state;
 
             if (enabled)
             {
@@ -89,7 +88,7 @@ public sealed class WindowsStartupService
             // Reading the task back confirms the write took effect. Enabling needs the exact
             // current configuration and disabling needs the task to be absent; any other result is
             // reported as a failure.
-            state = ReadTaskState(executablePath, cancellationToken);
+            var state = ReadTaskState(executablePath, cancellationToken);
             var matchesDesiredState = enabled
                 ? state.IsCurrentConfiguration
                 : !state.Exists;
