@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
+using LorvoVex.Client.Services;
 using LorvoVex.Client.ViewModels;
 using Xunit;
 
@@ -19,7 +20,7 @@ internal static class TestEnvironment
     public static readonly string StubState = Environment.GetEnvironmentVariable("LORVOVEX_STUB_STATE") ?? Path.Combine(RepositoryRoot, "stubs", ".run");
     public static readonly string ShellPath = Path.Combine(RepositoryRoot, "stubs", "shell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
     public static string SettingsFolder => Path.Combine(AppDataRoot, "LorvoVex");
-    public static string SigningKeyBesideProgram => Path.Combine(AppContext.BaseDirectory, "update-signing-key.pem");
+    public static string SigningKeyBesideProgram => Path.Combine(AppContext.BaseDirectory, ClientUpdateService.SigningKeyFileName);
 
     [ModuleInitializer]
     internal static void Initialize()
